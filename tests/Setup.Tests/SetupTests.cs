@@ -16,6 +16,8 @@ namespace Setup.Tests
         const string ABMKey = "SOFTWARE\\BRIVERIA\\BRIVERIA Manager";
         static readonly string Base = AppDomain.CurrentDomain.BaseDirectory;
         static readonly string Work = Path.Combine(Path.GetTempPath(), "Setup.Tests");
+        static readonly string Stub = Path.Combine(Base, "installshield", "setup.exe");
+        static readonly string Translated = Path.Combine(Base, "Translated");
         static readonly string LogFile = Path.Combine(Base, "Log", "Setup.Tests.log");
 
         static SetupTests()
@@ -35,8 +37,8 @@ namespace Setup.Tests
             Registry.LocalMachine.DeleteSubKeyTree(ABMKey, false);
             foreach (string dir in Directory.GetDirectories(Base).Where(d => File.Exists(Path.Combine(d, "AppSetup.ini"))))
                 Directory.Delete(dir, true);
-            if (Directory.Exists(Work))
-                Directory.Delete(Work, true);
+            foreach (string dir in new[] { Work, Translated }.Where(Directory.Exists))
+                Directory.Delete(dir, true);
         }
 
         // A gadget package: its AppSetup.ini and the stand-in setup.exe
@@ -46,7 +48,7 @@ namespace Setup.Tests
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "AppSetup.ini"), "[AppSetup]\nName=" + name + "\nVersion=" + version +
                 "\nSize=12.5MB\nNeedReboot=" + needReboot + "\nUninstallNeedReboot=0\n");
-            File.Copy(Path.Combine(Base, "setup.exe"), Path.Combine(dir, "setup.exe"));
+            File.Copy(Stub, Path.Combine(dir, "setup.exe"));
             return dir;
         }
 
@@ -55,7 +57,7 @@ namespace Setup.Tests
         {
             string dir = Path.Combine(Work, name, "Installer");
             Directory.CreateDirectory(dir);
-            File.Copy(Path.Combine(Base, "setup.exe"), Path.Combine(dir, "setup.exe"));
+            File.Copy(Stub, Path.Combine(dir, "setup.exe"));
             File.WriteAllText(Path.Combine(dir, "data1.cab"), "");
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(ABMKey + "\\" + name))
             {
@@ -221,6 +223,22 @@ namespace Setup.Tests
 
             Assert.Equal("installed", Read(Path.Combine(Work, "AppSetup.ini")));
             Assert.False(File.Exists(Path.Combine(Work, "AppSetup.ini.bak")));
+        }
+
+        [Fact]
+        public void TranslateReadsTheGadgetsLanguageFiles()
+        {
+            string lcid = System.Globalization.CultureInfo.CurrentUICulture.LCID.ToString();
+            Directory.CreateDirectory(Path.Combine(Translated, "LangFiles", "Testish"));
+            File.WriteAllText(Path.Combine(Translated, "LangFiles", "AsMultiLang.ini"), "[Languages]\n" + lcid + "=Testish\n");
+            File.WriteAllText(Path.Combine(Translated, "LangFiles", "Testish", "Testish.ini"), "[Translations]\nInstall=Installieren\n");
+            Start();
+
+            Assert.Equal("Installieren", MultiLanguage.Translate("Install", "Translated"));
+            Assert.Equal("Finished", MultiLanguage.Translate("Finished", "Translated"));
+            Assert.Equal("Install", MultiLanguage.Translate("Install"));
+            Assert.Equal("English", MultiLanguage.GetCountryName());
+            Assert.DoesNotContain("!System.IO.File.Exists", Read(LogFile));
         }
 
         [Fact]
