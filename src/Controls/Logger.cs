@@ -50,11 +50,9 @@ namespace Setup.Controls
         {
             lock (m_Lock)
             {
-                if (iBlock != -1 && !m_EnabledBlocks.Contains(iBlock))
-                    return;
+                if (iBlock == -1 || m_EnabledBlocks.Contains(iBlock))
+                    write("ERROR", szMessage, szClassName, szMethod);
             }
-
-            write("ERROR", szMessage, szClassName, szMethod);
         }
 
         public static void close()
