@@ -108,12 +108,14 @@ namespace Setup.Controls
                 {
                     string szABMInstallerPath = Path.GetDirectoryName(this.APUninstallPath) + "\\";
 
-                    if (szABMInstallerPath == "" || !Directory.Exists(szABMInstallerPath))
+                    if (szABMInstallerPath == "\\" || !Directory.Exists(szABMInstallerPath))
                         szABMInstallerPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + "\\InstallShield Installation Information\\{F5E5AD85-4A90-4604-A887-464D3818D8FD}\\";
-                    Directory.Delete(szABMInstallerPath, true);
+                    if (Directory.Exists(szABMInstallerPath))
+                        Directory.Delete(szABMInstallerPath, true);
 
                     string szABMLinkPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms) + "\\BRIVERIA\\BRIVERIA Manager";
-                    Directory.Delete(szABMLinkPath, true);
+                    if (Directory.Exists(szABMLinkPath))
+                        Directory.Delete(szABMLinkPath, true);
                 }
                 else
                 {

@@ -73,7 +73,7 @@ namespace Setup.Tests
             MainControl.Instance().Destroy();
             Assert.True(MainControl.Instance().Initialize());
             // Mono's registry keeps key names in lower case, where Windows keeps the case they were written in
-            string[] names = { "Alpha", "Beta", "Gamma", "USB Lock", "System Information", "Missing" };
+            string[] names = { "Alpha", "Beta", "Gamma", "USB Lock", "System Information", "Missing", "BRIVERIA Business Manager" };
             foreach (GadgetControl gc in MainControl.Instance().UninstallGadgetControls)
                 gc.APName = names.Single(n => string.Equals(n, gc.APName, StringComparison.OrdinalIgnoreCase));
             return MainControl.Instance();
@@ -136,12 +136,26 @@ namespace Setup.Tests
         {
             string package = Package("Beta", "2.0.0");
             string installed = Installed("Beta", "1.0.0");
-            Start();
+            string abmPackage = Package("BRIVERIA Business Manager", "3.1.0");
+            string abmInstaller = Installed("BRIVERIA Business Manager", "3.0.0");
+            Start().RootPath = Work + "/";
 
             Gadget("Beta").ProcessInstall();
+            Gadget("BRIVERIA Business Manager").ProcessInstall();
 
             Assert.False(Directory.Exists(installed));
             Assert.StartsWith("-s -f2", Read(Path.Combine(package, "setup.log")));
+            // BRIVERIA Business Manager's installer folder is deleted directly, with no Start menu folder to delete
+            Assert.False(Directory.Exists(abmInstaller));
+            Assert.StartsWith("-s -f2", Read(Path.Combine(abmPackage, "setup.log")));
+
+            // With no UninstallPath, the drive root ("\\") is not taken for its installer folder
+            File.Delete(Path.Combine(abmPackage, "setup.log"));
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(ABMKey + "\\BRIVERIA Business Manager"))
+                key.DeleteValue("UninstallPath");
+            Start().RootPath = Work + "/";
+            Gadget("BRIVERIA Business Manager").ProcessInstall();
+            Assert.StartsWith("-s -f2", Read(Path.Combine(abmPackage, "setup.log")));
         }
 
         [Fact]
