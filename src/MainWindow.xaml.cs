@@ -113,7 +113,7 @@ namespace Setup
                             ref count);
                 // If the function succeeds, the return value is a nonzero number.
                 Int32 dataSize = Marshal.SizeOf(typeof(WTS_SESSION_INFO));
-                Int32 current = (int)ppSessionInfo;
+                Int64 current = (Int64)ppSessionInfo;
                 UInt32 bytes_returned = 0;
                 if (retval != 0)
                 {
