@@ -477,7 +477,7 @@ namespace Setup
                 }
                 Installing_Desc_text.Text = MultiLanguage.Translate("Installing...") + currentApName;
                 Installing_Progress_text.Text = currentProgress.ToString() + "%";
-                UpdateProgress.Value = Convert.ToDouble(currentProgress);
+                UpdateProgress.Value = currentProgress;
             }
             catch (Exception ex)
             {
